@@ -1,0 +1,194 @@
+using Fclp;
+using System;
+using System.ServiceProcess;
+using System.Text.RegularExpressions;
+using XmlMapper;
+
+namespace XmlMapperFatturePaAbstractProgram
+{
+  public abstract class AbstractProgram
+  {
+    private static readonly Regex _customParamsRegex = new Regex(@"^p_([a-z0-9_]+)$", RegexOptions.Compiled | RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+    protected void DoMain(string[] args)
+    {
+      var bootstrapper = InstantiateParameters();
+      var p = new FluentCommandLineParser();
+      p.IsCaseSensitive = false;
+
+
+      var constraint = new ExclusionLoadingConstraint();
+      bool saveConfig = false;
+
+      p.Setup<string>("path")
+       .Callback(v =>
+       {
+         bootstrapper.Path = v;
+         constraint.IgnorePathOrEmail = true;
+       });
+
+      p.Setup<int>("interval")
+       .Callback(v =>
+       {
+         bootstrapper.Interval = v;
+         constraint["interval"] = true;
+       });
+
+      p.Setup<bool>("det_log")
+       .Callback(v =>
+       {
+         bootstrapper.DetailedLogging = v;
+         constraint["detailed_logging"] = true;
+       });
+
+
+      // db
+      p.Setup<string>("db_host")
+       .Callback(v =>
+       {
+         bootstrapper.Db.Host = v;
+         constraint.IgnoreDb = true;
+       });
+
+      p.Setup<int>("db_port")
+       .Callback(v =>
+       {
+         bootstrapper.Db.Port = v;
+         constraint.IgnoreDb = true;
+       });
+
+      p.Setup<string>("db_sid")
+       .Callback(v =>
+       {
+         bootstrapper.Db.ServiceName = v;
+         constraint.IgnoreDb = true;
+       });
+
+      p.Setup<string>("db_user")
+       .Callback(v =>
+       {
+         bootstrapper.Db.Username = v;
+         constraint.IgnoreDb = true;
+       });
+
+      p.Setup<string>("db_pass")
+       .Callback(v =>
+       {
+         bootstrapper.Db.Password = (XmlMapper.Crypt.EncryptedString)v;
+         constraint.IgnoreDb = true;
+       });
+
+      p.Setup<bool>("db_rollback")
+       .Callback(v =>
+       {
+         bootstrapper.Db.Rollback = v;
+         constraint.IgnoreDb = true;
+       });
+
+      // email/imap
+      p.Setup<string>("email_host")
+       .Callback(v =>
+       {
+         bootstrapper.Imap.Host = v;
+         constraint.IgnorePathOrEmail = true;
+       });
+      p.Setup<int>("email_port")
+       .Callback(v =>
+       {
+         bootstrapper.Imap.Port = v;
+         constraint.IgnorePathOrEmail = true;
+       });
+      p.Setup<bool>("email_ssl")
+       .Callback(v =>
+       {
+         bootstrapper.Imap.Ssl = v;
+         constraint.IgnorePathOrEmail = true;
+       });
+      p.Setup<string>("email_user")
+       .Callback(v =>
+       {
+         bootstrapper.Imap.Username = v;
+         constraint.IgnorePathOrEmail = true;
+       });
+      p.Setup<string>("email_pass")
+       .Callback(v =>
+       {
+         bootstrapper.Imap.Password = (XmlMapper.Crypt.EncryptedString)v;
+         constraint.IgnorePathOrEmail = true;
+       });
+
+      p.Setup<string>("email_old_dir")
+       .Callback(v =>
+       {
+         bootstrapper.Imap.OldFolder = v;
+         constraint.IgnorePathOrEmail = true;
+       });
+
+      p.Setup<bool>("config")
+       .Callback(v =>
+       {
+         saveConfig = true;
+       });
+
+
+      SetFurtherLineCommands(bootstrapper, p, constraint);
+
+      var result = p.Parse(args);
+      if (!result.HasErrors && !result.HelpCalled)
+      {
+        // custom parameters
+        foreach (var kv in result.AdditionalOptionsFound)
+        {
+          var match = _customParamsRegex.Match(kv.Key);
+          if (match.Success)
+          {
+            bootstrapper.Db[match.Groups[1].Value] = kv.Value;
+            constraint.IgnoreParameters = true;
+          }
+        }
+
+        // da file
+        bootstrapper.Load(constraint);
+
+        if (saveConfig)
+        {
+          bootstrapper.Save();
+        }
+        else
+        {
+          bootstrapper.RunningAsService = !Environment.UserInteractive;
+          if (!bootstrapper.RunningAsService)
+          {
+            // executed as program
+            var service = IstantiateService(bootstrapper);
+            service.Execute();
+          }
+          else
+          {
+            // executed as service
+            ServiceBase.Run(new ServiceBase[] { IstantiateService(bootstrapper) });
+          }
+        }
+      }
+      else
+      {
+        System.Console.WriteLine("Not valid parameters");
+      }
+    }
+
+    protected virtual MainService IstantiateService(Parameters parameter)
+    {
+      return new MainService(parameter);
+    }
+
+    protected virtual void SetFurtherLineCommands(Parameters parameter, FluentCommandLineParser parser, ExclusionLoadingConstraint constraint)
+    {
+
+    }
+
+    protected virtual Parameters InstantiateParameters()
+    {
+      return new Parameters();
+    }
+  }
+}
