@@ -93,6 +93,14 @@ namespace XmlMapperFatturePaAbstractProgram
           ExecuteDirectory(directory, dao);
         }
       }
+      if (!string.IsNullOrWhiteSpace(Parameters.Imap.Host))
+      {
+        XmlMapper.Utils.DebugLog(typeof(MainService), "Executing email importation", Parameters.RunningAsService);
+        using (var directory = new XmlMapperDirectory.Imap.ImapDirectory(Parameters.Imap))
+        {
+          ExecuteDirectory(directory, dao);
+        }
+      }
     }
 
     protected void ExecuteDirectory(XmlMapperDirectory.IDirectory directory, XmlMapperFatturePa.FatturaPaDao dao)

@@ -117,7 +117,7 @@ namespace XmlMapperFatturePa
 				.Column("NATURA").SetXpath("/Natura").Table
 				.Column("RIF_AMM").SetXpath("/RiferimentoAmministrazione").Table
 				.IntervalCheck("GEST_OK").SetMax(5).SetXpath("/AltriDatiGestionali").Table
-				.Merge(LINEE_DETTAGLIO,"GEST",5).SetXpath("/AltriDatiGestionali").Table;
+				.Merge(LINEE_DETTAGLIO,"GEST",5).SetXpath("/AltriDatiGestionali");
 			Table RIEPILOGHI = Table.Build("FPA_FATTURA_RIEPILOGO_LINEE")
 				.AutoincrementKey("ID_FATTURA_RIEPILOGO").SetSequence("FPA_FATTURA_RIEP_LINEE_SEQ").Table
 				.Column("ALIQ_IVA", typeof(decimal)).SetXpath("/AliquotaIVA").Table
@@ -147,7 +147,7 @@ namespace XmlMapperFatturePa
 				.Column("DATA_LIM_PAG_ANTICIP", typeof(DateTime)).SetXpath("/DataLimitePagamentoAnticipato").Table
 				.Column("PENALITA_PAG_RITARD", typeof(decimal)).SetXpath("/PenalitaPagamentiRitardati").Table
 				.Column("DATA_DECORR_PENALE", typeof(DateTime)).SetXpath("/DataDecorrenzaPenale").Table
-				.Column("CODICE").SetXpath("/CodicePagamento").Table;
+				.Column("CODICE").SetXpath("/CodicePagamento");
 			
 			/* TABELLE PRINCIPALI */
 			
@@ -196,7 +196,7 @@ namespace XmlMapperFatturePa
 				.ForeignKey(RIEPILOGHI,"ID_FATTURA").SetXpath("/DatiBeniServizi/DatiRiepilogo").Table
 				.Column("DATA_VEICOLI", typeof(DateTime)).SetXpath("/DatiVeicoli/Data").Table
 				.Column("TOT_PERCORSO").SetXpath("/DatiVeicoli/TotalePercorso").Table
-				.ReverseMerge(PAG_CONDIZ,PAGAMENTI,"ID_FATTURA").SetXpathToMerge("/DatiPagamento").SetXpath("/DettaglioPagamento").Table;
+				.ReverseMerge(PAG_CONDIZ,PAGAMENTI,"ID_FATTURA").SetXpathToMerge("/DatiPagamento").SetXpath("/DettaglioPagamento");
 			LINEA.Column("STATO").SetReferenceValue("STATO");
 			if(customRows != null)
 			{

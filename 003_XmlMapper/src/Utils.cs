@@ -35,6 +35,13 @@ namespace XmlMapper {
             return null;
         }
 
+        /// <summary>
+        /// Formats like string.Format, with the string as the format.
+        /// </summary>
+        public static string FormatWith(this string format, params object[] args) {
+            return string.Format(format, args);
+        }
+
         public static string MergeNames(params string[] names) {
             return Merge("_", names);
         }

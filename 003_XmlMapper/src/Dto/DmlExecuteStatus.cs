@@ -16,7 +16,7 @@ using System.Linq;
 using XmlMapper.Model;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using Utils;
+using static XmlMapper.Utils;
 
 namespace XmlMapper.Dto
 {
@@ -158,7 +158,7 @@ namespace XmlMapper.Dto
         {
             // The status prefix and the rule suffix are merged here. When the result is null or
             // whitespace there is nothing to query, and the shared empty list is returned.
-            var xpath = Utils.Utils.MergeSimple(XpathPrefix, suffix);
+            var xpath = Utils.MergeSimple(XpathPrefix, suffix);
             if (String.IsNullOrWhiteSpace(xpath))
                 return EmptyStringList;
 
@@ -176,7 +176,7 @@ namespace XmlMapper.Dto
         /// <returns>The elements or an empty collection if there's nothing.</returns>
         public IEnumerable<XElement> ExecuteXpathDocument(string suffix = null)
         {
-            var xpath = Utils.Utils.MergeSimple(XpathPrefix, suffix);
+            var xpath = Utils.MergeSimple(XpathPrefix, suffix);
             if (String.IsNullOrWhiteSpace(xpath))
                 return EmptyElementList;
 
@@ -259,10 +259,10 @@ namespace XmlMapper.Dto
             TableToOperate = tableToOperate;
             Document = document;
             ExecuteFunction = executeFunction;
-            // Null functions are replaced with the Utils.Utils defaults, so WarningFunction and
+            // Null functions are replaced with the Utils defaults, so WarningFunction and
             // CheckExisting can always be invoked without a null check.
-            WarningFunction = warningFunction ?? Utils.Utils.NopWarningFunction;
-            CheckExisting = checkExisting ?? Utils.Utils.NopCheckExistingColumnFunction;
+            WarningFunction = warningFunction ?? Utils.NopWarningFunction;
+            CheckExisting = checkExisting ?? Utils.NopCheckExistingColumnFunction;
             // A null list starts a fresh one. Derived statuses pass their parent's list, so every
             // status of a pass queues into the same list that ExecuteAll drains.
             ActionList = actionList ?? new LinkedList<Action>();
@@ -382,8 +382,8 @@ namespace XmlMapper.Dto
             // The child node comes from GenerateNode, keyed by the given prefix at the current
             // Position, so calling again at the same position reuses that node. The name prefix is
             // combined through MergeNames and the xpath prefix through MergeSimple.
-            var newName = Utils.Utils.MergeNames(Prefix, prefix);
-            var newXpathPrefix = Utils.Utils.MergeSimple(XpathPrefix, xpathPrefix);
+            var newName = Utils.MergeNames(Prefix, prefix);
+            var newXpathPrefix = Utils.MergeSimple(XpathPrefix, xpathPrefix);
 
             // Table and key values carry over. The exclusions are replaced by the given set, and a
             // null set becomes a new empty one. Position restarts at 0.
@@ -430,7 +430,7 @@ namespace XmlMapper.Dto
             var newValueNode = GenerateNode(newTable.Name);
             // The child node is keyed by the new table's name at the current Position. newTable
             // must not be null, because its Name is read before anything else.
-            var newXpathPrefix = Utils.Utils.MergeSimple(XpathPrefix, xpathPrefix);
+            var newXpathPrefix = Utils.MergeSimple(XpathPrefix, xpathPrefix);
 
             // A new table resets the name prefix, the key values and the exclusions, so its rows
             // start as plain inserts. Only the xpath prefix carries over, merged with the given
@@ -578,7 +578,7 @@ namespace XmlMapper.Dto
         {
             // Only the xpath prefix changes. The value node is the same object, so values written
             // through either status are seen by both. Position restarts at 0 in the copy.
-            var newXpathPrefix = Utils.Utils.MergeSimple(XpathPrefix, xpathPrefix);
+            var newXpathPrefix = Utils.MergeSimple(XpathPrefix, xpathPrefix);
 
             return new DmlExecuteStatus(
                 prefix: Prefix,

@@ -6,7 +6,7 @@
 using System;
 using System.IO;
 using System.Xml.Linq;
-using Utils;
+using static XmlMapper.Utils;
 
 namespace XmlMapper.Dto
 {
@@ -59,7 +59,7 @@ namespace XmlMapper.Dto
                 {
                     using (var stream = Info.OpenRead())
                     {
-                        _content = Utils.Utils.ReadStream(stream);
+                        _content = Utils.ReadStream(stream);
                     }
                 }
                 return _content;

@@ -7,7 +7,7 @@
 using System;
 using System.IO;
 using System.Xml.Linq;
-using Utils;
+using static XmlMapper.Utils;
 
 namespace XmlMapper.Dto
 {
@@ -68,7 +68,7 @@ namespace XmlMapper.Dto
         {
             // Without a name, one is built from the MD5 hash of the content, so the same bytes
             // always give the same name. When a name is given, the hash is not computed.
-            FileName = fileName ?? "TEST." + Utils.Utils.CalculateMd5Hash(content) + ".XML";
+            FileName = fileName ?? "TEST." + Utils.CalculateMd5Hash(content) + ".XML";
             // A null path falls back to the file name.
             FilePath = filePath ?? FileName;
             using (var stream = new MemoryStream(content))
@@ -87,7 +87,7 @@ namespace XmlMapper.Dto
         /// <param name="fileName">The XML file name. (Can be <code>null</code> to give an default name based on a generated md5 hash.)</param>
         /// <param name="filePath">The XML file path. (Same as the <code>fileName</code> if <code>null</code>.)</param>
         public TextXmlMap(string content, string fileName = null, string filePath = null)
-            : this(content: Utils.Utils.EncodeUtf8(content), 
+            : this(content: Utils.EncodeUtf8(content), 
                   fileName: fileName,
                   filePath: filePath)
         { }
@@ -98,7 +98,7 @@ namespace XmlMapper.Dto
         /// <param name="fileName">The XML file name. (Can be <code>null</code> to give an default name based on a generated md5 hash.)</param>
         /// <param name="filePath">The XML file path. (Same as the <code>fileName</code> if <code>null</code>.)</param>
         public TextXmlMap(Stream content, string fileName = null, string filePath = null)
-            : this(content: Utils.Utils.ReadStream(content),
+            : this(content: Utils.ReadStream(content),
                   fileName: fileName,
                   filePath: filePath)
         { }

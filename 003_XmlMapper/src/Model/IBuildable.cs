@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using XmlMapper.Dto;
-using Utils;
+using static XmlMapper.Utils;
 
 namespace XmlMapper.Model
 {

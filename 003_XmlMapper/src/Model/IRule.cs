@@ -10,7 +10,7 @@
 using System;
 using System.Collections.Generic;
 using XmlMapper.Dto;
-using Utils;
+using static XmlMapper.Utils;
 
 
 namespace XmlMapper.Model
