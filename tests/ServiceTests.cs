@@ -1,0 +1,135 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xunit;
+using XmlMapper.Dto;
+using XmlMapperDirectory.FileSystem;
+using XmlMapperFatturePaAbstractProgram;
+
+namespace XmlMapperFatturePa.Tests
+{
+  public class ServiceTests
+  {
+    private const string Invoice = "IT01234567890_FPA01.xml";
+    private const string SignedInvoice = "IT01234567890_FPA03.xml.p7m";
+    private const string Receipt = "IT01234567890_FPA01_RC_001.xml";
+    private const string Rejection = "IT01234567890_FPA02_NS_001.xml";
+
+    private class StartableService : MainService
+    {
+      public StartableService(Parameters parameters) : base(parameters) { }
+      public void RunOnStart() => OnStart(new string[0]);
+      public void RunOnStop() => OnStop();
+    }
+
+    private static string InboxWithBadFiles(TestFolder folder)
+    {
+      var inbox = folder.Inbox(Invoice, SignedInvoice, Receipt);
+      File.WriteAllText(Path.Combine(inbox, "rotto.xml"), "questo non è XML");
+      File.WriteAllText(Path.Combine(inbox, "ordine.XML"), "<Ordine><Numero>1</Numero></Ordine>");
+      File.WriteAllText(Path.Combine(inbox, "nota.txt"), "<Nota/>");
+      return inbox;
+    }
+
+    [Fact]
+    public void FolderService_ImportsEachFileMovesItToOldAndTakesNewFilesOnTheNextTick()
+    {
+      using (var folder = new TestFolder())
+      {
+        var inbox = InboxWithBadFiles(folder);
+        var service = new StartableService(new Parameters { Path = inbox, Interval = 300, Db = folder.Db(), RunningAsService = true });
+        service.RunOnStart();
+        try
+        {
+          Assert.Equal(new[] { "101", "102", "103" }, folder.Query("SELECT NUMERO FROM FPA_FATTURE ORDER BY NUMERO").Select(r => r[0].ToString()));
+          Assert.Equal(SignedInvoice, folder.Query("SELECT NOME_FILE FROM FPA_FATTURE WHERE NUMERO = '103'").Single()[0]);
+          Assert.Equal("RicevutaConsegna", folder.Query("SELECT TIPO FROM FPA_MESSAGGI").Single()[0]);
+          Assert.Equal(new[] { "ordine.XML|InvalidFatturePaContentException", "rotto.xml|InvalidFatturePaContentException" },
+            folder.Query("SELECT PATH_FILE, ECCEZIONE FROM FPA_ERRORI ORDER BY PATH_FILE").Select(r => Path.GetFileName(r[0].ToString()) + "|" + r[1]));
+          Assert.Equal(new[] { "nota.txt" }, Directory.GetFiles(inbox).Select(Path.GetFileName));
+          Assert.Equal(new[] { Invoice, Receipt, SignedInvoice, "ordine.XML", "rotto.xml" },
+            Directory.GetFiles(Path.Combine(inbox, "old")).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
+
+          var dropped = Path.Combine(folder.Dir, Rejection);
+          File.Copy(TestFolder.Data(Rejection), dropped);
+          File.Move(dropped, Path.Combine(inbox, Rejection));
+          var watch = Stopwatch.StartNew();
+          while (folder.Count("FPA_MESSAGGI") < 2 && watch.ElapsedMilliseconds < 10000)
+          {
+            Thread.Sleep(100);
+          }
+          Assert.Equal(2, folder.Count("FPA_MESSAGGI"));
+        }
+        finally
+        {
+          service.RunOnStop();
+        }
+        Assert.True(File.Exists(Path.Combine(inbox, "old", Rejection)));
+      }
+    }
+
+    [Fact]
+    public void DetailedLogging_PrintsALineForEachFile()
+    {
+      using (var folder = new TestFolder())
+      {
+        var inbox = InboxWithBadFiles(folder);
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+          new MainService(new Parameters { Path = inbox, DetailedLogging = true, Db = folder.Db() }).Execute();
+        }
+        finally
+        {
+          Console.SetOut(console);
+        }
+
+        var lines = output.ToString().Split('\n').Where(l => l.StartsWith("Importing")).ToList();
+        Assert.Equal(5, lines.Count);
+        foreach (var file in new[] { Invoice, SignedInvoice, Receipt, "rotto.xml", "ordine.XML" })
+        {
+          Assert.Single(lines, l => l.Contains(Path.Combine(inbox, file)));
+        }
+      }
+    }
+
+    [Fact]
+    public void SignedFile_IsUnwrappedWhenItsSignatureVerifiesAndIsAnErrorDocumentOtherwise()
+    {
+      using (var folder = new TestFolder())
+      {
+        var inbox = folder.Inbox(SignedInvoice);
+        var content = File.ReadAllBytes(TestFolder.Data(SignedInvoice));
+        var text = System.Text.Encoding.ASCII.GetString(content);
+        content[text.IndexOf("Toner", StringComparison.Ordinal) + 1] = (byte)'a';
+        File.WriteAllBytes(Path.Combine(inbox, "alterata.xml.p7m"), content);
+
+        var documents = new FileSystemDirectory(inbox).Documents.ToDictionary(d => d.FileName);
+
+        Assert.False(documents[SignedInvoice].InvalidFile);
+        Assert.Equal("FatturaElettronica", documents[SignedInvoice].RootNode);
+        Assert.IsType<ErrorFileXmlMap>(documents["alterata.xml.p7m"]);
+      }
+    }
+
+    [Fact]
+    public void PutAside_KeepsAFileOfTheSameNameAlreadyInOld()
+    {
+      using (var folder = new TestFolder())
+      {
+        var inbox = folder.Inbox(Receipt);
+        var directory = new FileSystemDirectory(inbox);
+        directory.PutAside(directory.Documents.Single());
+        folder.Inbox(Receipt);
+        directory.PutAside(directory.Documents.Single());
+
+        Assert.Empty(Directory.GetFiles(inbox));
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(inbox, "old")).Length);
+      }
+    }
+  }
+}
