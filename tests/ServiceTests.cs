@@ -98,6 +98,19 @@ namespace XmlMapperFatturePa.Tests
     }
 
     [Fact]
+    public void FailureOfTheWholeRun_GoesToErrorLog()
+    {
+      using (var folder = new TestFolder())
+      {
+        var errorLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "error.log");
+        File.Delete(errorLog);
+        new MainService(new Parameters { Path = Path.Combine(folder.Dir, "missing"), Db = folder.Db(), RunningAsService = true }).Execute();
+
+        Assert.Contains("DirectoryNotFoundException", File.ReadAllText(errorLog));
+      }
+    }
+
+    [Fact]
     public void SignedFile_IsUnwrappedWhenItsSignatureVerifiesAndIsAnErrorDocumentOtherwise()
     {
       using (var folder = new TestFolder())
