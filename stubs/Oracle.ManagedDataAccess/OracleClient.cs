@@ -41,11 +41,6 @@ namespace Oracle.ManagedDataAccess.Client
       return new OracleTransaction(Sqlite.BeginTransaction());
     }
 
-    public void Close()
-    {
-      Sqlite.Close();
-    }
-
     public void Dispose()
     {
       Sqlite.Dispose();
