@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using XmlMapper.Dto;
 
 namespace XmlMapperDirectory
@@ -19,5 +20,21 @@ namespace XmlMapperDirectory
     /// Puts the handled document aside, imported or failed.
     /// </summary>
     void PutAside(IXmlMap document);
+  }
+}
+
+namespace XmlMapperDirectory
+{
+  internal static class DocumentName
+  {
+    private static readonly string[] Extensions = { ".XML", ".P7M" };
+
+    /// <summary>
+    /// True for a *.xml or *.p7m name, in any case.
+    /// </summary>
+    public static bool IsDocument(string fileName)
+    {
+      return fileName != null && Extensions.Contains(System.IO.Path.GetExtension(fileName).ToUpperInvariant());
+    }
   }
 }

@@ -13,8 +13,6 @@ namespace XmlMapperDirectory.FileSystem
   /// </summary>
   public class FileSystemDirectory : IDirectory
   {
-    private static readonly string[] Extensions = { ".XML", ".P7M" };
-
     private readonly string _path;
     private readonly string _oldPath;
 
@@ -29,7 +27,7 @@ namespace XmlMapperDirectory.FileSystem
       get
       {
         var files = Directory.GetFiles(_path)
-          .Where(f => Extensions.Contains(Path.GetExtension(f).ToUpperInvariant()))
+          .Where(DocumentName.IsDocument)
           .OrderBy(f => f, StringComparer.Ordinal)
           .ToList();
         foreach (var file in files)

@@ -17,8 +17,6 @@ namespace XmlMapperDirectory.Imap
   /// </summary>
   public class ImapDirectory : IDirectory
   {
-    private static readonly string[] Extensions = { ".XML", ".P7M" };
-
     private readonly ImapClient _client = new ImapClient();
     private readonly IMailFolder _oldFolder;
     private readonly Dictionary<IXmlMap, UniqueId> _messageOf = new Dictionary<IXmlMap, UniqueId>();
@@ -47,7 +45,7 @@ namespace XmlMapperDirectory.Imap
         {
           var message = _client.Inbox.GetMessage(uid);
           var documents = message.BodyParts.OfType<MimePart>()
-            .Where(p => p.FileName != null && Extensions.Contains(Path.GetExtension(p.FileName).ToUpperInvariant()))
+            .Where(p => DocumentName.IsDocument(p.FileName))
             .Select(Load)
             .ToList();
           _pending[uid] = documents.Count;
