@@ -127,21 +127,11 @@ namespace XmlMapperFatturePa.Tests
     [Fact]
     public void Example_PrintsTheDdlThatSchemaSqlHolds()
     {
-      var output = new StringWriter();
-      var console = Console.Out;
-      Console.SetOut(output);
-      try
-      {
-        GenerateDdl.Program.Main();
-      }
-      finally
-      {
-        Console.SetOut(console);
-      }
+      var output = TestFolder.Console(GenerateDdl.Program.Main);
 
       Func<string, string> normalize = s => Regex.Replace(s.Replace("\r\n", "\n"), @"_FK\d+", "_FK");
-      Assert.Contains("CREATE TABLE FPA_MESSAGGI", output.ToString());
-      Assert.Contains(normalize(output.ToString()), normalize(File.ReadAllText(TestFolder.Data("schema.sql"))));
+      Assert.Contains("CREATE TABLE FPA_MESSAGGI", output);
+      Assert.Contains(normalize(output), normalize(File.ReadAllText(TestFolder.Data("schema.sql"))));
     }
   }
 }

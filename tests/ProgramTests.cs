@@ -22,18 +22,7 @@ namespace XmlMapperFatturePa.Tests
 
     private static string Run(params string[] args)
     {
-      var output = new StringWriter();
-      var console = Console.Out;
-      Console.SetOut(output);
-      try
-      {
-        XmlMapperFatturePaProgram.Program.Main(args);
-      }
-      finally
-      {
-        Console.SetOut(console);
-      }
-      return output.ToString();
+      return TestFolder.Console(() => XmlMapperFatturePaProgram.Program.Main(args));
     }
 
     [Fact]

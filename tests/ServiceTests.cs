@@ -76,19 +76,9 @@ namespace XmlMapperFatturePa.Tests
       using (var folder = new TestFolder())
       {
         var inbox = InboxWithBadFiles(folder);
-        var output = new StringWriter();
-        var console = Console.Out;
-        Console.SetOut(output);
-        try
-        {
-          new MainService(new Parameters { Path = inbox, DetailedLogging = true, Db = folder.Db() }).Execute();
-        }
-        finally
-        {
-          Console.SetOut(console);
-        }
+        var output = TestFolder.Console(() => new MainService(new Parameters { Path = inbox, DetailedLogging = true, Db = folder.Db() }).Execute());
 
-        var lines = output.ToString().Split('\n').Where(l => l.StartsWith("Importing")).ToList();
+        var lines = output.Split('\n').Where(l => l.StartsWith("Importing")).ToList();
         Assert.Equal(5, lines.Count);
         foreach (var file in new[] { Invoice, SignedInvoice, Receipt, "rotto.xml", "ordine.XML" })
         {

@@ -45,6 +45,25 @@ namespace XmlMapperFatturePa.Tests
       return inbox;
     }
 
+    /// <summary>
+    /// Runs the action and returns what it printed on the console.
+    /// </summary>
+    public static string Console(Action action)
+    {
+      var output = new StringWriter();
+      var console = System.Console.Out;
+      System.Console.SetOut(output);
+      try
+      {
+        action();
+      }
+      finally
+      {
+        System.Console.SetOut(console);
+      }
+      return output.ToString();
+    }
+
     public DbParameterFatturaPa Db()
     {
       return new DbParameterFatturaPa { Host = "localhost", ServiceName = DbPath, Username = "u", Password = "p" };
