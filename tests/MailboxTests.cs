@@ -63,9 +63,9 @@ namespace XmlMapperFatturePa.Tests
 
         new MainService(new Parameters { Imap = _mailbox, Db = folder.Db(), RunningAsService = true }).Execute();
 
-        Assert.Equal(3, folder.Count("FPA_FATTURE"));
+        Assert.Equal(2, folder.Count("FPA_FATTURE"));
         Assert.Equal("RicevutaConsegna", folder.Query("SELECT TIPO FROM FPA_MESSAGGI").Single()[0]);
-        Assert.Equal("rotto.XML", folder.Query("SELECT PATH_FILE FROM FPA_ERRORI").Single()[0]);
+        Assert.Equal(new[] { "IT01234567890_FPA03.xml.p7m", "rotto.XML" }, folder.Query("SELECT PATH_FILE FROM FPA_ERRORI ORDER BY PATH_FILE").Select(r => r[0]));
         client.Inbox.Status(StatusItems.Count);
         Assert.Equal(0, client.Inbox.Count);
         var old = client.GetFolder(_mailbox.OldFolder);

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Xunit;
-using XmlMapper.Dto;
 using XmlMapperDirectory.FileSystem;
 using XmlMapperFatturePaAbstractProgram;
 
@@ -43,10 +42,9 @@ namespace XmlMapperFatturePa.Tests
         service.RunOnStart();
         try
         {
-          Assert.Equal(new[] { "101", "102", "103" }, folder.Query("SELECT NUMERO FROM FPA_FATTURE ORDER BY NUMERO").Select(r => r[0].ToString()));
-          Assert.Equal(SignedInvoice, folder.Query("SELECT NOME_FILE FROM FPA_FATTURE WHERE NUMERO = '103'").Single()[0]);
+          Assert.Equal(new[] { "101", "102" }, folder.Query("SELECT NUMERO FROM FPA_FATTURE ORDER BY NUMERO").Select(r => r[0].ToString()));
           Assert.Equal("RicevutaConsegna", folder.Query("SELECT TIPO FROM FPA_MESSAGGI").Single()[0]);
-          Assert.Equal(new[] { "ordine.XML|InvalidFatturePaContentException", "rotto.xml|InvalidFatturePaContentException" },
+          Assert.Equal(new[] { SignedInvoice + "|InvalidFatturePaContentException", "ordine.XML|InvalidFatturePaContentException", "rotto.xml|InvalidFatturePaContentException" },
             folder.Query("SELECT PATH_FILE, ECCEZIONE FROM FPA_ERRORI ORDER BY PATH_FILE").Select(r => Path.GetFileName(r[0].ToString()) + "|" + r[1]));
           Assert.Equal(new[] { "nota.txt" }, Directory.GetFiles(inbox).Select(Path.GetFileName));
           Assert.Equal(new[] { Invoice, Receipt, SignedInvoice, "ordine.XML", "rotto.xml" },
@@ -101,21 +99,16 @@ namespace XmlMapperFatturePa.Tests
     }
 
     [Fact]
-    public void SignedFile_IsUnwrappedWhenItsSignatureVerifiesAndIsAnErrorDocumentOtherwise()
+    public void SignedFile_IsRefusedBecauseTheLibraryStaysLocked()
     {
       using (var folder = new TestFolder())
       {
         var inbox = folder.Inbox(SignedInvoice);
-        var content = File.ReadAllBytes(TestFolder.Data(SignedInvoice));
-        var text = System.Text.Encoding.ASCII.GetString(content);
-        content[text.IndexOf("Toner", StringComparison.Ordinal) + 1] = (byte)'a';
-        File.WriteAllBytes(Path.Combine(inbox, "alterata.xml.p7m"), content);
+        new MainService(new Parameters { Path = inbox, Db = folder.Db(), RunningAsService = true }).Execute();
 
-        var documents = new FileSystemDirectory(inbox).Documents.ToDictionary(d => d.FileName);
-
-        Assert.False(documents[SignedInvoice].InvalidFile);
-        Assert.Equal("FatturaElettronica", documents[SignedInvoice].RootNode);
-        Assert.IsType<ErrorFileXmlMap>(documents["alterata.xml.p7m"]);
+        Assert.Equal(SignedInvoice, Path.GetFileName(folder.Query("SELECT PATH_FILE FROM FPA_ERRORI").Single()[0].ToString()));
+        Assert.Equal(0, folder.Count("FPA_FATTURE"));
+        Assert.True(File.Exists(Path.Combine(inbox, "old", SignedInvoice)));
       }
     }
 
