@@ -104,11 +104,13 @@ namespace XmlMapperFatturePa.Tests
       using (var folder = new TestFolder())
       {
         var inbox = folder.Inbox(SignedInvoice);
+        var tempFiles = Directory.GetFiles(Path.GetTempPath());
         new MainService(new Parameters { Path = inbox, Db = folder.Db(), RunningAsService = true }).Execute();
 
         Assert.Equal(SignedInvoice, Path.GetFileName(folder.Query("SELECT PATH_FILE FROM FPA_ERRORI").Single()[0].ToString()));
         Assert.Equal(0, folder.Count("FPA_FATTURE"));
         Assert.True(File.Exists(Path.Combine(inbox, "old", SignedInvoice)));
+        Assert.Empty(Directory.GetFiles(Path.GetTempPath()).Except(tempFiles));
       }
     }
 

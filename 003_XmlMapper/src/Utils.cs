@@ -189,6 +189,9 @@ namespace XmlMapper {
                 sizeSum += CurrentEncoding.GetByteCount(inputChar);
                 if (sizeSum > maxLengthAdjust)
                 {
+                    // A cut between the two halves of a surrogate pair drops the high one too.
+                    if (builder.Length > 0 && char.IsHighSurrogate(builder[builder.Length - 1]))
+                        builder.Length--;
                     break;
                 }
                 builder.Append(input[i]);

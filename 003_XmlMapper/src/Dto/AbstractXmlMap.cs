@@ -75,10 +75,12 @@ namespace XmlMapper.Dto
             // The extension check ignores case, so .p7m and .P7M behave the same.
             if (Path.GetExtension(FileName).ToUpperInvariant()==".P7M" )
             {
-                // GetTempFileName also creates an empty file without the extension, and that file
-                // is not removed here.
-                var pathP7m = Path.GetTempFileName() + ".P7M";
-                var pathXML = Path.GetTempFileName() + ".xml";
+                // GetTempFileName also creates an empty file without the extension; both are
+                // removed below with the files that carry the extension.
+                var tempP7m = Path.GetTempFileName();
+                var tempXML = Path.GetTempFileName();
+                var pathP7m = tempP7m + ".P7M";
+                var pathXML = tempXML + ".xml";
                 try
                 {
                     using (var fileStream = File.OpenWrite(pathP7m))
@@ -102,6 +104,8 @@ namespace XmlMapper.Dto
                     {
                         File.Delete(pathXML);
                     }
+                    File.Delete(tempP7m);
+                    File.Delete(tempXML);
                 }
             }
             else

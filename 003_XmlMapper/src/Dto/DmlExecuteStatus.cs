@@ -318,7 +318,7 @@ namespace XmlMapper.Dto
         public int CountTables(string name)
         {
             // Counts the child nodes stored under name in the current node that are marked
-            // Inserted, meaning a value was set in them or in any node below them.
+            // Inserted, meaning a non-null value was set in them or in any node below them.
             return ValueToInsertNode.CountTables(name);
         }
 
@@ -476,7 +476,7 @@ namespace XmlMapper.Dto
             var newValueNode = ValueToInsertNode;
             // Writes into this status's own node, not into a copy, so the values are also visible
             // through every status sharing that node. A name already present is overwritten, and
-            // each write marks the node and its ancestors as Inserted.
+            // each write with a non-null value marks the node and its ancestors as Inserted.
             foreach (var e in values)
             {
                 newValueNode[e.Key] = e.Value;
@@ -549,7 +549,7 @@ namespace XmlMapper.Dto
         public void SetValuesToInsert(string key, IEnumerable<object> value)
         {
             // Replaces any values already stored under key, and marks the node and its ancestors
-            // as Inserted.
+            // as Inserted when one of the values is not null.
             ValueToInsertNode[key] = value;
         }
 
@@ -563,7 +563,7 @@ namespace XmlMapper.Dto
         public void SetValueToInsert(string key, object value = null)
         {
             // Wraps the single value, null included, in a one-element array, so GetValueToInsert
-            // later yields exactly one item. The node counts as Inserted even when value is null.
+            // later yields exactly one item. The node counts as Inserted only when value is not null.
             ValueToInsertNode[key] = new object[] { value };
         }
 

@@ -2,7 +2,7 @@
  * Builds a tree of values to insert. Each node holds named value lists and, for each name, a list
  * of child nodes, one per repetition of a nested table or section. DmlExecuteStatus reaches
  * children through GenerateNode with its current position, which reuses the child at that index or
- * appends a new one. Setting a value marks the node and every ancestor as Inserted, and
+ * appends a new one. Setting a non-null value marks the node and every ancestor as Inserted, and
  * CountTables uses that flag to count the children that received values. Merge copies another
  * node's entries into this one.
  */
@@ -45,8 +45,9 @@ namespace XmlMapper.Dto
             set
             {
                 ValueToInsert[name] = value;
-                // Any assignment, even of an empty or all-null list, marks the node as Inserted.
-                Inserted = true;
+                // Only a list with at least one non-null value marks the node as Inserted.
+                if (value != null && value.Any(v => v != null))
+                    Inserted = true;
             }
         }
         

@@ -140,7 +140,7 @@ namespace XmlMapper.Generator
         private static string GetType(ColumnRule column)
         {
             StringBuilder sb = new StringBuilder();
-            if (_typeMap.ContainsKey(column.Type))
+            if (column.Type != null && _typeMap.ContainsKey(column.Type))
             {
                 sb.Append(_typeMap[column.Type]);
             }
