@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using XmlMapperDirectory.FileSystem;
 using XmlMapperFatturePaAbstractProgram;
@@ -18,8 +19,14 @@ namespace XmlMapperFatturePa.Tests
 
     private class StartableService : MainService
     {
+      public readonly ManualResetEventSlim Scan = new ManualResetEventSlim(true);
       public StartableService(Parameters parameters) : base(parameters) { }
       public void RunOnStart() => OnStart(new string[0]);
+      protected override void ScanDirectories(FatturaPaDao dao)
+      {
+        Scan.Wait();
+        base.ScanDirectories(dao);
+      }
       public void RunOnStop() => OnStop();
     }
 
@@ -32,6 +39,15 @@ namespace XmlMapperFatturePa.Tests
       return inbox;
     }
 
+    private static void WaitFor(Func<bool> condition)
+    {
+      var watch = Stopwatch.StartNew();
+      while (!condition() && watch.ElapsedMilliseconds < 10000)
+      {
+        Thread.Sleep(100);
+      }
+    }
+
     [Fact]
     public void FolderService_ImportsEachFileMovesItToOldAndTakesNewFilesOnTheNextTick()
     {
@@ -39,9 +55,13 @@ namespace XmlMapperFatturePa.Tests
       {
         var inbox = InboxWithBadFiles(folder);
         var service = new StartableService(new Parameters { Path = inbox, Interval = 300, Db = folder.Db(), RunningAsService = true });
-        service.RunOnStart();
+        service.Scan.Reset();
+        var started = Task.Run(() => service.RunOnStart()).Wait(5000);
+        service.Scan.Set();
+        Assert.True(started, "OnStart waited for the first import");
         try
         {
+          WaitFor(() => Directory.GetFiles(inbox).Length == 1);
           Assert.Equal(new[] { "101", "102" }, folder.Query("SELECT NUMERO FROM FPA_FATTURE ORDER BY NUMERO").Select(r => r[0].ToString()));
           Assert.Equal("RicevutaConsegna", folder.Query("SELECT TIPO FROM FPA_MESSAGGI").Single()[0]);
           Assert.Equal(new[] { SignedInvoice + "|InvalidFatturePaContentException", "ordine.XML|InvalidFatturePaContentException", "rotto.xml|InvalidFatturePaContentException" },
@@ -53,11 +73,7 @@ namespace XmlMapperFatturePa.Tests
           var dropped = Path.Combine(folder.Dir, Rejection);
           File.Copy(TestFolder.Data(Rejection), dropped);
           File.Move(dropped, Path.Combine(inbox, Rejection));
-          var watch = Stopwatch.StartNew();
-          while (folder.Count("FPA_MESSAGGI") < 2 && watch.ElapsedMilliseconds < 10000)
-          {
-            Thread.Sleep(100);
-          }
+          WaitFor(() => folder.Count("FPA_MESSAGGI") >= 2);
           Assert.Equal(2, folder.Count("FPA_MESSAGGI"));
         }
         finally

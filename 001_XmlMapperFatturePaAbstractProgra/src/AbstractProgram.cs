@@ -127,7 +127,7 @@ namespace XmlMapperFatturePaAbstractProgram
       p.Setup<bool>("config")
        .Callback(v =>
        {
-         saveConfig = true;
+         saveConfig = v;
        });
 
 

@@ -24,7 +24,8 @@ namespace XmlMapperFatturePaAbstractProgram
     {
       _timer = new System.Timers.Timer(Parameters.Interval);
       _timer.Elapsed += Timer_Elapsed;
-      ExecuteService();
+      // The first import runs in the background, so the start does not wait for it.
+      System.Threading.Tasks.Task.Run(() => ExecuteService());
       _timer.Start();
     }
 
