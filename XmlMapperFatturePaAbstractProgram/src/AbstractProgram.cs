@@ -12,7 +12,7 @@ namespace XmlMapperFatturePaAbstractProgram
 
     protected void DoMain(string[] args)
     {
-      var bootstrapper = InstantiateParameters();
+      var parameters = InstantiateParameters();
       var p = new FluentCommandLineParser();
       p.IsCaseSensitive = false;
 
@@ -23,21 +23,21 @@ namespace XmlMapperFatturePaAbstractProgram
       p.Setup<string>("path")
        .Callback(v =>
        {
-         bootstrapper.Path = v;
+         parameters.Path = v;
          constraint.IgnorePathOrEmail = true;
        });
 
       p.Setup<int>("interval")
        .Callback(v =>
        {
-         bootstrapper.Interval = v;
+         parameters.Interval = v;
          constraint["interval"] = true;
        });
 
       p.Setup<bool>("det_log")
        .Callback(v =>
        {
-         bootstrapper.DetailedLogging = v;
+         parameters.DetailedLogging = v;
          constraint["detailed_logging"] = true;
        });
 
@@ -46,42 +46,42 @@ namespace XmlMapperFatturePaAbstractProgram
       p.Setup<string>("db_host")
        .Callback(v =>
        {
-         bootstrapper.Db.Host = v;
+         parameters.Db.Host = v;
          constraint.IgnoreDb = true;
        });
 
       p.Setup<int>("db_port")
        .Callback(v =>
        {
-         bootstrapper.Db.Port = v;
+         parameters.Db.Port = v;
          constraint.IgnoreDb = true;
        });
 
       p.Setup<string>("db_sid")
        .Callback(v =>
        {
-         bootstrapper.Db.ServiceName = v;
+         parameters.Db.ServiceName = v;
          constraint.IgnoreDb = true;
        });
 
       p.Setup<string>("db_user")
        .Callback(v =>
        {
-         bootstrapper.Db.Username = v;
+         parameters.Db.Username = v;
          constraint.IgnoreDb = true;
        });
 
       p.Setup<string>("db_pass")
        .Callback(v =>
        {
-         bootstrapper.Db.Password = (XmlMapper.Crypt.EncryptedString)v;
+         parameters.Db.Password = v;
          constraint.IgnoreDb = true;
        });
 
       p.Setup<bool>("db_rollback")
        .Callback(v =>
        {
-         bootstrapper.Db.Rollback = v;
+         parameters.Db.Rollback = v;
          constraint.IgnoreDb = true;
        });
 
@@ -89,38 +89,38 @@ namespace XmlMapperFatturePaAbstractProgram
       p.Setup<string>("email_host")
        .Callback(v =>
        {
-         bootstrapper.Imap.Host = v;
+         parameters.Imap.Host = v;
          constraint.IgnorePathOrEmail = true;
        });
       p.Setup<int>("email_port")
        .Callback(v =>
        {
-         bootstrapper.Imap.Port = v;
+         parameters.Imap.Port = v;
          constraint.IgnorePathOrEmail = true;
        });
       p.Setup<bool>("email_ssl")
        .Callback(v =>
        {
-         bootstrapper.Imap.Ssl = v;
+         parameters.Imap.Ssl = v;
          constraint.IgnorePathOrEmail = true;
        });
       p.Setup<string>("email_user")
        .Callback(v =>
        {
-         bootstrapper.Imap.Username = v;
+         parameters.Imap.Username = v;
          constraint.IgnorePathOrEmail = true;
        });
       p.Setup<string>("email_pass")
        .Callback(v =>
        {
-         bootstrapper.Imap.Password = (XmlMapper.Crypt.EncryptedString)v;
+         parameters.Imap.Password = v;
          constraint.IgnorePathOrEmail = true;
        });
 
       p.Setup<string>("email_old_dir")
        .Callback(v =>
        {
-         bootstrapper.Imap.OldFolder = v;
+         parameters.Imap.OldFolder = v;
          constraint.IgnorePathOrEmail = true;
        });
 
@@ -131,7 +131,7 @@ namespace XmlMapperFatturePaAbstractProgram
        });
 
 
-      SetFurtherLineCommands(bootstrapper, p, constraint);
+      SetFurtherLineCommands(parameters, p, constraint);
 
       var result = p.Parse(args);
       if (!result.HasErrors && !result.HelpCalled)
@@ -142,31 +142,31 @@ namespace XmlMapperFatturePaAbstractProgram
           var match = _customParamsRegex.Match(kv.Key);
           if (match.Success)
           {
-            bootstrapper.Db[match.Groups[1].Value] = kv.Value;
+            parameters.Db[match.Groups[1].Value] = kv.Value;
             constraint.IgnoreParameters = true;
           }
         }
 
         // da file
-        bootstrapper.Load(constraint);
+        parameters.Load(constraint);
 
         if (saveConfig)
         {
-          bootstrapper.Save();
+          parameters.Save();
         }
         else
         {
-          bootstrapper.RunningAsService = !Environment.UserInteractive;
-          if (!bootstrapper.RunningAsService)
+          parameters.RunningAsService = !Environment.UserInteractive;
+          if (!parameters.RunningAsService)
           {
             // executed as program
-            var service = IstantiateService(bootstrapper);
+            var service = IstantiateService(parameters);
             service.Execute();
           }
           else
           {
             // executed as service
-            ServiceBase.Run(new ServiceBase[] { IstantiateService(bootstrapper) });
+            ServiceBase.Run(new ServiceBase[] { IstantiateService(parameters) });
           }
         }
       }

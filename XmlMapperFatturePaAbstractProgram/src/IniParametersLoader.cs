@@ -73,7 +73,7 @@ namespace XmlMapperFatturePaAbstractProgram
 
     public bool SetValue(string key, Action<TBuildType, string> action)
     {
-      return SetValue((string)null, key, action);
+      return SetValue(null, key, action);
     }
 
     public IDictionary<string, string> MapAllValuesSection(string section)
