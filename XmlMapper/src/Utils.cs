@@ -131,11 +131,10 @@ namespace XmlMapper {
         public const int MinTruncTripleDotsSize = 9;
 
         /// <summary>
-        /// Callers use the returned set, not the argument, because the assignment inside does not
-        /// reach the caller's variable.
+        /// Returns the given set, or a new one when it is null; callers use the returned set.
         /// </summary>
         public static ISet<IRule<object>> BuildSet(ISet<IRule<object>> set = null) {
-            return set ?? (set = new HashSet<IRule<object>>());
+            return set ?? new HashSet<IRule<object>>();
         }
 
         public static string AssemblyDirectory

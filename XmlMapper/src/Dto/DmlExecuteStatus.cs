@@ -473,13 +473,12 @@ namespace XmlMapper.Dto
         public DmlExecuteStatus AddValuesToInsert(IDictionary<string, IEnumerable<object>> values)
         {
             // NB: The node will be shared between the status creations.
-            var newValueNode = ValueToInsertNode;
             // Writes into this status's own node, not into a copy, so the values are also visible
             // through every status sharing that node. A name already present is overwritten, and
             // each write with a non-null value marks the node and its ancestors as Inserted.
             foreach (var e in values)
             {
-                newValueNode[e.Key] = e.Value;
+                ValueToInsertNode[e.Key] = e.Value;
             }
 
             // The copy shares everything, the value node included, but Position is not passed on
@@ -504,7 +503,7 @@ namespace XmlMapper.Dto
                 excludeColumns: ExcludeColumns,
                 referenceValues: ReferenceValues,
 
-                valueToInsert: newValueNode);
+                valueToInsert: ValueToInsertNode);
         }
 
         /// <summary>
@@ -515,12 +514,11 @@ namespace XmlMapper.Dto
         /// <param name="values">The values to insert.</param>
         public void SetValuesToInsert(IDictionary<string, IEnumerable<object>> values)
         {
-            var newValueNode = ValueToInsertNode;
             // Same writes as AddValuesToInsert, without building a new status. Enumerating a null
             // dictionary throws.
             foreach (var e in values)
             {
-                newValueNode[e.Key] = e.Value;
+                ValueToInsertNode[e.Key] = e.Value;
             }
         }
 

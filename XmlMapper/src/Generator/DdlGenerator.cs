@@ -49,9 +49,8 @@ namespace XmlMapper.Generator
         /// </summary>
         public static string CreateTableSkeleton(Table table)
         {
-            var primaryKeyList = table.PrimaryKeyColumns;
             // Materialized once because the key list is enumerated twice below.
-            primaryKeyList = primaryKeyList.ToList();
+            var primaryKeyList = table.PrimaryKeyColumns.ToList();
             StringBuilder sb = new StringBuilder();
             sb.Append(string.Format("CREATE TABLE {0}(", table.FullName));
             bool first = true;

@@ -126,7 +126,7 @@ namespace XmlMapper.Model {
             string[] refColumns = RefColumns.ToArray();
             // Both checks are read before NewTable, so they reflect the state from before this
             // key.
-            bool containsIfi = status.InsertedRefColumns(ReferencedTable, refColumns);
+            bool isInserted = status.InsertedRefColumns(ReferencedTable, refColumns);
             bool containsTable = status.ContainsTable(ReferencedTable);
             DdlBuildStatus newStatus = status.NewTable(ReferencedTable, refColumns);
             // When the referenced table already exists, only the referenced columns are added to
@@ -141,7 +141,7 @@ namespace XmlMapper.Model {
 
             // The constraint is skipped for discrimination keys, for columns already inserted, and
             // when there is no owning table.
-            if (!DiscriminationConstraint && !containsIfi && Table != null) {
+            if (!DiscriminationConstraint && !isInserted && Table != null) {
                 status.Append(DdlGenerator.CreateForeignKey(this, status.TableToOperate));
             }
         }

@@ -41,7 +41,7 @@ namespace XmlMapper.Model
 
         public ReverseMergeRule Clone(Table table, string name = null, ISet<IRule<Object>> toExclude = null)
         {
-            /// do not clone twice if is present
+            // do not clone twice if is present
             toExclude = Utils.BuildSet(toExclude);
             if (toExclude.Contains(this))
                 return this;
@@ -90,8 +90,7 @@ namespace XmlMapper.Model
             // Elements present in the document plus rows already counted for the referenced table
             // give the number of passes.
             var elementsCount = status.NewTable(TableToMerge, XpathToMerge).ExecuteXpathDocument(null).Count();
-            var tabCount = ReferencedTable.Name;
-            var totElements = elementsCount + status.CountTables(tabCount);
+            var totElements = elementsCount + status.CountTables(ReferencedTable.Name);
             // BeforeStart is applied only when the document contributes elements; Next is called
             // once the loop index reaches the document element count.
             if(elementsCount > 0)
@@ -112,8 +111,7 @@ namespace XmlMapper.Model
         protected void Execute(DmlExecuteStatus status, IDictionary<string, IEnumerable<object>> values, IEnumerable<Tuple<ColumnRule, object>> keyValues)
         {
             var elementsCount = status.NewTable(ReferencedTable, Xpath).ExecuteXpathDocument(null).Count();
-            var tabCount = ReferencedTable.Name;
-            var totElements = elementsCount + status.CountTables(tabCount);
+            var totElements = elementsCount + status.CountTables(ReferencedTable.Name);
             var kv = keyValues.ToList();
             var refCol = this.RefColumns.ToList();
             if (elementsCount > 0)

@@ -264,11 +264,11 @@ namespace XmlMapper.Model
             toExclude.Add(this);
             // The clone is built without a schema, and merged rules are skipped because the rules
             // they came from recreate them.
-            var toClone = Table.Build(name ?? Name);
+            var clone = Table.Build(name ?? Name);
             foreach (var rule in Rules.Where(r => !r.MergedRule))
-                rule.Clone(toClone, null, toExclude);
-            toClone.MergedRule = MergedRule;
-            return toClone;
+                rule.Clone(clone, null, toExclude);
+            clone.MergedRule = MergedRule;
+            return clone;
         }
 
         public Table CloneWithXpath(Table table, string name = null, string xpath = null, ISet<IRule<Object>> toExclude = null)
